@@ -1,5 +1,3 @@
-using Seltalia.BaseTypes;
-
 namespace Seltalia.Network
 {
     /// <summary>

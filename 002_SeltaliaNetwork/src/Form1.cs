@@ -264,7 +264,7 @@ namespace Seltalia.Network
 				// Each element is cast to SteamPlayer, so this list must hold only Steam players.
 				foreach (SteamPlayer player in allPlayers)
 				{
-					if (player.state != SteamPlayer.State.steamPlayerState_Disconnected)
+					if (player.state != Player.State.Disconnected)
 					{
 						// counter is static and grows by one for each call.
 						if (SteamDLLWrapper.updateUserData(player.remoteSteamID, player.name, counter++) == false)

@@ -359,6 +359,8 @@ namespace Seltalia.Network
 
 		public virtual void printDebug(string msg)
 		{
+			if (networkCallbacks != null)
+				networkCallbacks.printDebug(msg);
 			if (PrintDebug != null)
 				PrintDebug(msg);
 		}
@@ -422,6 +424,8 @@ namespace Seltalia.Network
 						OnSessionJoinTimeout();
 				}
 			}
+			if (networkCallbacks != null)
+				networkCallbacks.OnSessionListChanged(sessions);
 			if (OnSessionListChanged != null)
 				OnSessionListChanged(sessions);
 		}

@@ -134,6 +134,10 @@ namespace Seltalia.Network
 
 		public void printSteamDebug(string msg)
 		{
+			if (networkCallbacks != null)
+			{
+				networkCallbacks.printSteamDebug(msg);
+			}
 			if (PrintSteamDebug != null)
 			{
 				PrintSteamDebug(msg);

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+
+namespace Seltalia.Network
+{
+	/// <summary>
+	/// Receives each event of a Network (Form1 implements it); the same events are raised on the
+	/// network's public Action fields.
+	/// </summary>
+	public interface NetworkCallbacks
+	{
+		void printDebug(string text);
+
+		void printSteamDebug(string text);
+
+		void OnNetworkApiReady();
+
+		void OnSessionListChanged(List<Session> sessionList);
+
+		void OnSessionCreated(Session hostSession);
+
+		void OnSessionJoined(Session clientSession, Player localPlayer);
+
+		void OnSessionJoinTimeout();
+
+		void OnSessionJoinAuthenticationFailed();
+
+		void OnPlayerJoined(Player playerJoined, List<Player> allPlayers);
+
+		void OnPlayerAccepted(Player playerAccepted, List<Player> allPlayers);
+
+		void OnPlayerDenied(Player playerDenied, List<Player> allPlayers);
+
+		void OnPlayerKick(Player playerKick, List<Player> allPlayers);
+
+		void OnPlayerLeftPending(Player playerLeftPending, List<Player> allPlayers, bool error);
+
+		void OnPlayerLeft(Player playerLeft, List<Player> allPlayers, bool error);
+
+		void OnPlayerChangeName(Player playerChange, List<Player> allPlayers);
+	}
+}
