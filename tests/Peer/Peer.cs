@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Seltalia.Network;
@@ -8,7 +9,9 @@ using Seltalia.Network;
 /// <summary>
 /// Test helper: one instance of the network test window, in a process of its own. It runs Form1 as
 /// the program does, takes one command a line from standard input, and prints each new line of the
-/// window's boxes as "box: line". It ends when its input ends, or after three minutes.
+/// window's boxes as "box: line". After joinOrCreate it also does what a game does: it updates the
+/// network on its thread, the host answers each packet, and what comes back is printed as "game: ".
+/// It ends when its input ends, or after three minutes.
 /// </summary>
 static class Peer
 {
@@ -16,6 +19,7 @@ static class Peer
 	static ConcurrentQueue<string> commands = new ConcurrentQueue<string>();
 	static string[] boxes = { "tbNetworkCallbacks", "tbDebug", "tbSteamDebug", "tbChat" };
 	static int[] printed = new int[4];
+	static Network game;
 
 	[STAThread]
 	static void Main()
@@ -63,6 +67,20 @@ static class Peer
 				if (line.Trim().Length > 0)
 					print(boxes[i] + ": " + line.TrimEnd('\r'));
 			printed[i] = end;
+		}
+		if (game != null)
+		{
+			if (game.IsServer)
+				lock (game.getAllPlayers())
+					foreach (Player player in game.getAllPlayers())
+					{
+						byte[] packet = player.serverRecv();
+						if (packet != null)
+							player.serverSend(packet);
+					}
+			byte[] reply = game.getLocalPlayer().clientRecv();
+			if (reply != null)
+				print("game: " + Encoding.UTF8.GetString(reply));
 		}
 		string command;
 		if (commands.TryDequeue(out command))
@@ -128,9 +146,16 @@ static class Peer
 				{
 					Network joined = form.joinOrCreateAndWaitForGameStart(bool.Parse(args[1]), args[2]);
 					print("returned server: " + joined.IsServer + ", players: " + joined.getAllPlayers().Count);
+					joined.startUpdateThread();
+					game = joined;
 				}));
 				break;
+			case "gameSend":
+				game.getLocalPlayer().clientSend(Encoding.UTF8.GetBytes(args[1]));
+				break;
 			case "close":
+				if (game != null)
+					game.stopUpdateThread();
 				form.Close();
 				break;
 		}
