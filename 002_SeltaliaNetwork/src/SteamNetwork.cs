@@ -709,6 +709,10 @@ namespace Seltalia.Network
 			{
 				this.clientSession = null;
 				this.networkCallbacks.OnSessionJoinTimeout();
+				if (OnSessionJoinTimeout != null)
+				{
+					OnSessionJoinTimeout();
+				}
 			}
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Seltalia.Network;
 using Xunit;
@@ -154,6 +155,8 @@ namespace Seltalia.Tests
 			Environment.SetEnvironmentVariable("STEAM_STAND_IN_DIR", folder);
 			Form1 form = new Form1();
 			SteamNetwork network = new SteamNetwork(form);
+			// As Form1_Load joins them.
+			typeof(Form1).GetField("network", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, network);
 			List<string> raised = new List<string>();
 			network.PrintDebug += text => raised.Add("printDebug");
 			network.OnNetworkApiReady += () => raised.Add("OnNetworkApiReady");
@@ -162,6 +165,7 @@ namespace Seltalia.Tests
 			network.OnPlayerAccepted += (player, players) => raised.Add("OnPlayerAccepted");
 			network.OnSessionJoined += (session, player) => raised.Add("OnSessionJoined");
 			network.OnSessionListChanged += sessions => raised.Add("OnSessionListChanged");
+			network.OnSessionJoinTimeout += () => raised.Add("OnSessionJoinTimeout");
 			try
 			{
 				Assert.True(network.Init());
@@ -170,6 +174,10 @@ namespace Seltalia.Tests
 				for (int i = 0; i < 200 && !raised.Contains("OnSessionJoined"); i++, Thread.Sleep(10))
 					network.Update();
 				network.SessionSearch(false, new GameModeFilter());
+				network.Update();
+				network.SessionLeave();
+				// Nothing listens on port 1: the connection times out.
+				network.SessionJoin(false, "127.0.0.1", 1, 1);
 				network.Update();
 			}
 			finally
@@ -183,6 +191,7 @@ namespace Seltalia.Tests
 				Assert.Contains(name, raised);
 				Assert.Contains(name, callbacks);
 			}
+			Assert.Contains("OnSessionJoinTimeout", raised);
 			Assert.Contains("printDebug", raised);
 			Assert.Contains("createListenSocket: ", form.Controls.Find("tbDebug", true)[0].Text);
 			Assert.Contains("callback called: OnSteamServersConnected", form.Controls.Find("tbSteamDebug", true)[0].Text);
