@@ -25,6 +25,7 @@ static class Peer
 	static void Main()
 	{
 		new System.Threading.Timer(state => Environment.Exit(2), null, 180000, Timeout.Infinite);
+		Application.ThreadException += (sender, e) => print("error " + e.Exception.GetType().Name + ": " + e.Exception.Message);
 		form = new Form1();
 		new Thread(() =>
 		{

@@ -68,17 +68,19 @@ namespace Seltalia.Tests
 			joiner.WaitFor("tbChat: from Alice");
 		}
 
-		[Fact]
-		public void Leaving_client_is_seen_by_the_host_and_a_left_session_is_no_longer_found()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void Leaving_client_is_seen_by_the_host_and_a_left_session_is_no_longer_found(bool internet)
 		{
-			Window host = Host(true);
-			Window joiner = Join(true);
+			Window host = Host(internet);
+			Window joiner = Join(internet);
 			joiner.Do("click bSessionLeave");
 			host.WaitFor("tbNetworkCallbacks: OnPlayerLeft: Bob");
 
 			host.Do("click bSessionLeave");
 			host.Dump("tbServerName");
-			Assert.Equal(" ", Search(joiner, true));
+			Assert.Equal(" ", Search(joiner, internet));
 		}
 
 		[Fact]
@@ -90,6 +92,10 @@ namespace Seltalia.Tests
 			joiner.Do("click bChangePlayerName");
 			host.WaitFor("tbNetworkCallbacks: OnPlayerChangeName: Robert");
 			Assert.Contains("Robert (", host.Dump("tbPlayerList"));
+
+			host.Do("set tbPlayerName Alicia");
+			host.Do("click bChangePlayerName");
+			host.WaitFor("tbNetworkCallbacks: OnPlayerChangeName: Alicia");
 		}
 
 		[Fact]

@@ -64,7 +64,7 @@ namespace Seltalia.Tests
 
 		/// <summary>
 		/// Waits until the lines since the last command hold each text, in this order; gives the
-		/// last of those lines.
+		/// last of those lines. A thrown exception ("error ...") that is not looked for fails.
 		/// </summary>
 		public string WaitFor(params string[] texts)
 		{
@@ -75,8 +75,12 @@ namespace Seltalia.Tests
 				while (true)
 				{
 					for (; from < lines.Count && found < texts.Length; from++)
+					{
 						if (lines[from].Contains(texts[found]))
 							found++;
+						else if (lines[from].StartsWith("error "))
+							throw new InvalidOperationException(lines[from]);
+					}
 					if (found == texts.Length)
 						return lines[from - 1];
 					if (DateTime.Now > end || process.HasExited)

@@ -51,6 +51,7 @@ namespace Seltalia.Tests
 		public void Reset_network_lets_a_session_be_created_again()
 		{
 			Window host = Host(false);
+			host.Do("click bSessionLeave");
 			host.Do("click bResetNetwork");
 			host.WaitFor("tbDebug: steamGameServer_Init: 1");
 			host.Do("click bSessionCreate");
