@@ -36,8 +36,8 @@ namespace Seltalia.Audio.Vorbis
         /// <summary>
         /// Decodes into buffer from offset until count bytes are written or the file ends.
         /// </summary>
-        /// <returns>The number of bytes written; fewer than count at the end of the file or when a
-        /// read fails (see EndOfFile and HasError).</returns>
+        /// <returns>The number of bytes written, whole sample frames only; fewer than count at the end
+        /// of the file or when a read fails (see EndOfFile and HasError).</returns>
         public unsafe Int32 Read(Byte[] buffer, Int32 offset, Int32 count)
         {
             if (offset < 0 || count < 0 || buffer.Length - offset < count)
@@ -54,6 +54,11 @@ namespace Seltalia.Audio.Vorbis
                     if (result == 0)
                     {
                         this.endOfFile = true;
+                        break;
+                    }
+                    if (result == -(Int32)VorbisError.InvalidArgument && count - written < Channels(-1) * this.samplingWord)
+                    {
+                        // No whole sample frame of the current stream fits in what is left.
                         break;
                     }
                     if (result < 0)

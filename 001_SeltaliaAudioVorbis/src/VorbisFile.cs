@@ -108,6 +108,7 @@ namespace Seltalia.Audio.Vorbis
             {
                 throw new VorbisException(result);
             }
+            this.endOfFile = false;
         }
 
         /// <param name="bitstream">Numer strumienia dŸwiêkowego.</param>

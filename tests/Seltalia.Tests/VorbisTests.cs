@@ -16,9 +16,9 @@ namespace Seltalia.Tests
 			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 		}
 
-		static long decodeAll(VorbisFile file)
+		static long decodeAll(VorbisFile file, int size = 4096)
 		{
-			byte[] buffer = new byte[4096];
+			byte[] buffer = new byte[size];
 			long decoded = 0;
 			while (!file.EndOfFile && !file.HasError)
 				decoded += file.Read(buffer);
@@ -73,8 +73,12 @@ namespace Seltalia.Tests
 				Assert.InRange(trough, -9000, -7000);
 				Assert.Equal(0, file.Read(buffer));
 			}
+			// 4098 bytes hold no whole number of stereo frames: each read stops at the last that fits.
 			using (VorbisFile file = new VorbisFile(data("chained.ogg")))
-				Assert.Equal(132300 * 2 * 2 + 2756 * 2, decodeAll(file));
+			{
+				Assert.Equal(132300 * 2 * 2 + 2756 * 2, decodeAll(file, 4098));
+				Assert.False(file.HasError);
+			}
 		}
 
 		[Fact]
@@ -98,12 +102,15 @@ namespace Seltalia.Tests
 		}
 
 		[Fact]
-		public void Seek_moves_the_position_and_refuses_one_past_the_end()
+		public void Seek_moves_the_position_even_back_from_the_end_and_refuses_one_past_it()
 		{
 			using (VorbisFile file = new VorbisFile(data("chained.ogg")))
 			{
 				file.PcmSeek(132000);
 				Assert.Equal(132000, file.PcmTell());
+				Assert.Equal(300 * 2 * 2 + 2756 * 2, decodeAll(file));
+				file.PcmSeek(132000);
+				Assert.False(file.EndOfFile);
 				Assert.Equal(300 * 2 * 2 + 2756 * 2, decodeAll(file));
 				VorbisException error = Assert.Throws<VorbisException>(() => file.PcmSeek(135057));
 				Assert.Equal(VorbisError.InvalidArgument, error.ErrorCode);
