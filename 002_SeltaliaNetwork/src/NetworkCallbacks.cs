@@ -3,8 +3,10 @@ using System.Collections.Generic;
 namespace Seltalia.Network
 {
 	/// <summary>
-	/// Receives each event of a Network (Form1 implements it); the same events are raised on the
-	/// network's public Action fields.
+	/// Receives each event of a Network (Form1 implements it). Most are also raised on the
+	/// network's public Action field of that name (printDebug on PrintDebug, printSteamDebug on
+	/// SteamNetwork.PrintSteamDebug); OnSessionJoinAuthenticationFailed and OnPlayerChangeName have
+	/// no such field, and the OnSessionLeft field has no callback here.
 	/// </summary>
 	public interface NetworkCallbacks
 	{

@@ -34,14 +34,26 @@ static class Program
 		{
 			if (network.IsServer)
 			{
-				// Locked as Form1 locks it: the update thread adds the players who join.
-				lock (network.getAllPlayers())
-					foreach (Player player in network.getAllPlayers())
+				// Locked as Form1 locks it: the update thread adds the players who join. Taken only
+				// when free, and tried again on the next pass, since the update thread holds it while
+				// it waits for this thread to show that a player left.
+				object players = network.getAllPlayers();
+				if (Monitor.TryEnter(players))
+				{
+					try
 					{
-						byte[] packet = player.serverRecv();
-						if (packet != null)
-							player.serverSend(packet);
+						foreach (Player player in network.getAllPlayers())
+						{
+							byte[] packet = player.serverRecv();
+							if (packet != null)
+								player.serverSend(packet);
+						}
 					}
+					finally
+					{
+						Monitor.Exit(players);
+					}
+				}
 			}
 			byte[] reply = network.getLocalPlayer().clientRecv();
 			if (reply != null)

@@ -40,7 +40,7 @@ typedef struct {
     int server_on, secure;
     int listens;
     struct { uint32_t handle; uint16_t port; } listen[8];
-    char server_name[TEXT], map[TEXT], description[TEXT], product[TEXT], game_dir[TEXT], game_type[TEXT];
+    char server_name[TEXT], map[TEXT], description[TEXT], game_dir[TEXT], game_type[TEXT];
     int players, max_players, password;
     int pairs;
     pair_t pair[16];
@@ -114,6 +114,8 @@ static uint64_t my_lobbies[16];
 static int my_lobby_count;
 static pair_t lobby_filter[16];
 static int lobby_filter_count;
+static pair_t server_filter[16];
+static int server_filter_count;
 static __thread char text_result[TEXT];
 
 static void copy(char *to, const char *from, size_t size)
@@ -818,14 +820,6 @@ REGISTER(OnP2PSessionConnectFail, CB_P2P_CONNECT_FAIL)
 
 /* ---- persona ---- */
 
-const char *getPersonaName(void)
-{
-    enter();
-    copy(text_result, me.name, sizeof text_result);
-    leave();
-    return text_result;
-}
-
 void setPersonaName(const char *name)
 {
     enter();
@@ -862,9 +856,8 @@ int steamGameServer_Init(uint16_t port, uint16_t gamePort, uint16_t spectatorPor
 void setBasicServerData(uint16_t protocolVersion, int dedicated, const char *region, const char *product,
                         uint16_t maxClients, int password, const char *description)
 {
-    (void)protocolVersion, (void)dedicated, (void)region;
+    (void)protocolVersion, (void)dedicated, (void)region, (void)product;
     enter();
-    copy(me.product, product, sizeof me.product);
     me.max_players = maxClients;
     me.password = password;
     copy(me.description, description, sizeof me.description);
@@ -916,16 +909,42 @@ void clearAllKeyValues(void)
     leave();
 }
 
-/* Steam's LAN list takes no filters. */
+/* The value a game server published under key: its status and basic data, else a setKeyValue
+ * pair; NULL when it published none. */
+static const char *server_value(record_t *r, const char *key)
+{
+    if (strcmp(key, "name") == 0)
+        return r->server_name;
+    if (strcmp(key, "map") == 0)
+        return r->map;
+    if (strcmp(key, "description") == 0)
+        return r->description;
+    if (strcmp(key, "mode") == 0)
+        return r->game_type;
+    for (int i = 0; i < r->pairs; i++)
+        if (strcmp(r->pair[i].key, key) == 0)
+            return r->pair[i].value;
+    return NULL;
+}
+
 void filterClear(void)
 {
+    enter();
+    server_filter_count = 0;
+    leave();
 }
 
 void filterAdd(const char *key, const char *value)
 {
-    (void)key, (void)value;
+    enter();
+    if (server_filter_count < 16) {
+        copy(server_filter[server_filter_count].key, key, sizeof server_filter[0].key);
+        copy(server_filter[server_filter_count++].value, value, sizeof server_filter[0].value);
+    }
+    leave();
 }
 
+/* Lists the game servers whose published values hold every kept pair. */
 void requestLANServerList(void)
 {
     int count, found = 0;
@@ -933,7 +952,12 @@ void requestLANServerList(void)
     record_t *records = all_records(&count);
     for (int i = 0; i < count; i++) {
         record_t *r = &records[i];
-        if (!r->server_on || !r->listens)
+        int match = r->server_on && r->listens;
+        for (int k = 0; k < server_filter_count; k++) {
+            const char *value = server_value(r, server_filter[k].key);
+            match &= !value || strcmp(value, server_filter[k].value) == 0;
+        }
+        if (!match)
             continue;
         callback_t *c = queue(CB_SERVER_RESPONDED);
         c->n[0] = found++;

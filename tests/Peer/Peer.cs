@@ -71,14 +71,17 @@ static class Peer
 		}
 		if (game != null)
 		{
-			if (game.IsServer)
-				lock (game.getAllPlayers())
-					foreach (Player player in game.getAllPlayers())
-					{
-						byte[] packet = player.serverRecv();
-						if (packet != null)
-							player.serverSend(packet);
-					}
+			// Taken only when free: the update thread holds the lock while it waits for this thread.
+			if (game.IsServer && Monitor.TryEnter(game.getAllPlayers()))
+			{
+				foreach (Player player in game.getAllPlayers())
+				{
+					byte[] packet = player.serverRecv();
+					if (packet != null)
+						player.serverSend(packet);
+				}
+				Monitor.Exit(game.getAllPlayers());
+			}
 			byte[] reply = game.getLocalPlayer().clientRecv();
 			if (reply != null)
 				print("game: " + Encoding.UTF8.GetString(reply));

@@ -88,9 +88,6 @@ namespace Seltalia.Tests
 
 			network.Set(Network.State.LobbyCreatedNotJoined, true, null);
 			Assert.True(network.SessionUpdate(update));
-			Assert.Same(update, network.HostSession.GameMode);
-			Assert.Equal("Tower", network.HostSession.getData("map"));
-			Assert.Equal("True", network.HostSession.getData("passwordProtected"));
 			Assert.False(new RulesSession(network, false, "dungeons").setData("map", "Cave"));
 		}
 

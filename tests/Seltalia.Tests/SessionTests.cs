@@ -142,6 +142,10 @@ namespace Seltalia.Tests
 			Window host = Open("Alice");
 			host.Do("joinOrCreate " + internet + " crypt");
 			host.WaitFor("tbNetworkCallbacks: OnSessionJoinTimeout", "tbNetworkCallbacks: OnSessionJoined");
+			// Another filter never joins the session: it hosts its own.
+			Window other = Open("Carol");
+			other.Do("joinOrCreate " + internet + " tomb");
+			other.WaitFor("tbNetworkCallbacks: OnSessionJoinTimeout", "tbNetworkCallbacks: OnSessionJoined");
 			Window joiner = Open("Bob");
 			joiner.Do("joinOrCreate " + internet + " crypt");
 			host.WaitFor("tbNetworkCallbacks: OnPlayerAccepted: Bob");

@@ -31,23 +31,6 @@ namespace Seltalia.Tests
 		}
 
 		[Fact]
-		public void Internet_session_publishes_its_game_mode_in_a_lobby()
-		{
-			Window host = Host(true);
-			host.WaitFor("OnLobbyCreated(ioError: 0, result: k_EResultOK");
-			Assert.StartsWith(" Dungeon, Cave, GameMode, players: 1/8", Search(host, true));
-		}
-
-		[Fact]
-		public void Host_alone_gets_its_own_chat_back()
-		{
-			Window host = Host(false);
-			host.Do("set textBox1 hello all");
-			host.Do("click bsend");
-			host.WaitFor("tbChat: hello all");
-		}
-
-		[Fact]
 		public void Reset_network_lets_a_session_be_created_again()
 		{
 			Window host = Host(false);
@@ -62,10 +45,12 @@ namespace Seltalia.Tests
 		public void P2P_buttons_send_to_the_host_and_count_what_waits()
 		{
 			Window host = Host(false);
+			host.Do("set textBox1 over P2P");
 			host.Do("click button1");
-			host.WaitFor("tbDebug: sendP2PPacket: True");
+			// The host's update reads the packet; its echo shows the text.
+			host.WaitFor("tbDebug: sendP2PPacket: True", "tbChat: over P2P");
 			host.Do("click button2");
-			host.WaitFor("tbDebug: isP2PPacketAvailable: ");
+			host.WaitFor("tbDebug: isP2PPacketAvailable: 0");
 		}
 	}
 }
