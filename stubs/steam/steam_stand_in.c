@@ -590,12 +590,24 @@ static void lobby_save(lobby_t *l)
     rename(temporary, name);
 }
 
-static const char *lobby_value(lobby_t *l, const char *key)
+/* The value kept under key among pairs, NULL when none. */
+static const char *pair_value(const pair_t *pair, int pairs, const char *key)
 {
-    for (int i = 0; i < l->pairs; i++)
-        if (strcmp(l->pair[i].key, key) == 0)
-            return l->pair[i].value;
+    for (int i = 0; i < pairs; i++)
+        if (strcmp(pair[i].key, key) == 0)
+            return pair[i].value;
     return NULL;
+}
+
+/* Keeps one more filter pair, up to 16. */
+static void add_filter(pair_t *filter, int *count, const char *key, const char *value)
+{
+    enter();
+    if (*count < 16) {
+        copy(filter[*count].key, key, sizeof filter->key);
+        copy(filter[(*count)++].value, value, sizeof filter->value);
+    }
+    leave();
 }
 
 static void notify_members(lobby_t *l, uint64_t member, int others_only)
@@ -921,10 +933,7 @@ static const char *server_value(record_t *r, const char *key)
         return r->description;
     if (strcmp(key, "mode") == 0)
         return r->game_type;
-    for (int i = 0; i < r->pairs; i++)
-        if (strcmp(r->pair[i].key, key) == 0)
-            return r->pair[i].value;
-    return NULL;
+    return pair_value(r->pair, r->pairs, key);
 }
 
 void filterClear(void)
@@ -936,12 +945,7 @@ void filterClear(void)
 
 void filterAdd(const char *key, const char *value)
 {
-    enter();
-    if (server_filter_count < 16) {
-        copy(server_filter[server_filter_count].key, key, sizeof server_filter[0].key);
-        copy(server_filter[server_filter_count++].value, value, sizeof server_filter[0].value);
-    }
-    leave();
+    add_filter(server_filter, &server_filter_count, key, value);
 }
 
 /* Lists the game servers whose published values hold every kept pair. */
@@ -1245,7 +1249,7 @@ const char *lobbyGetData(uint64_t id, const char *key)
 {
     lobby_t l;
     enter();
-    const char *value = lobby_load(id, &l) ? lobby_value(&l, key) : NULL;
+    const char *value = lobby_load(id, &l) ? pair_value(l.pair, l.pairs, key) : NULL;
     copy(text_result, value, sizeof text_result);
     leave();
     return text_result;
@@ -1295,12 +1299,7 @@ void lobbyRequestData(uint64_t id)
 
 void addRequestLobbyListFilter(const char *key, const char *value)
 {
-    enter();
-    if (lobby_filter_count < 16) {
-        copy(lobby_filter[lobby_filter_count].key, key, sizeof lobby_filter[0].key);
-        copy(lobby_filter[lobby_filter_count++].value, value, sizeof lobby_filter[0].value);
-    }
-    leave();
+    add_filter(lobby_filter, &lobby_filter_count, key, value);
 }
 
 /* Lists the lobbies whose data match every filter, then clears the filters. */
@@ -1317,7 +1316,7 @@ void lobbyRequest(void)
             continue;
         int match = 1;
         for (int i = 0; i < lobby_filter_count; i++) {
-            const char *value = lobby_value(&l, lobby_filter[i].key);
+            const char *value = pair_value(l.pair, l.pairs, lobby_filter[i].key);
             match &= value && strcmp(value, lobby_filter[i].value) == 0;
         }
         if (match) {
