@@ -119,6 +119,11 @@ namespace Seltalia.Network
 			AppendText(tbNetworkCallbacks, "OnSessionJoinAuthenticationFailed(...)\n");
 		}
 
+		void NetworkCallbacks.OnSessionLeft(bool error)
+		{
+			AppendText(tbNetworkCallbacks, "OnSessionLeft(error: " + error + ")\n");
+		}
+
 		void NetworkCallbacks.OnPlayerJoined(Player playerJoined, List<Player> allPlayers)
 		{
 			AppendText(tbNetworkCallbacks, "OnPlayerJoined: " + playerJoined + "\n");
@@ -134,7 +139,7 @@ namespace Seltalia.Network
 			tbPlayerList.Clear();
 			foreach(Player p in allPlayers)
 			{
-				AppendText(tbPlayerList, p.ToString());
+				AppendText(tbPlayerList, p.ToString() + "\n");
 			}
 		}
 
@@ -167,7 +172,7 @@ namespace Seltalia.Network
 			tbPlayerList.Clear();
 			foreach (Player p in allPlayers)
 			{
-				AppendText(tbPlayerList, p.ToString());
+				AppendText(tbPlayerList, p.ToString() + "\n");
 			}
 		}
 
@@ -415,6 +420,8 @@ namespace Seltalia.Network
 
 		private void bStartGame_Click(object sender, EventArgs e)
 		{
+			// Enabled on OnSessionCreated, before a player callback has set the list.
+			if (allPlayers == null) return;
 			// The start signal is a one-byte zero payload sent to every player. Its content is not
 			// checked on receipt.
 			foreach (Player p in allPlayers)

@@ -349,9 +349,12 @@ namespace Seltalia.Network
 			localPlayer.Dispose();
 			localPlayer = null;
 			
-			foreach (var p in allPlayers)
-				p.Dispose();
-			allPlayers.Clear();
+			lock (allPlayers)
+			{
+				foreach (var p in allPlayers)
+					p.Dispose();
+				allPlayers.Clear();
+			}
 			return true;
 		}
 
@@ -436,6 +439,8 @@ namespace Seltalia.Network
 		/// </summary>
 		protected virtual void onSessionLeft(bool error)
 		{
+			if (networkCallbacks != null)
+				networkCallbacks.OnSessionLeft(error);
 			if (OnSessionLeft != null)
 				OnSessionLeft(error);
 			localPlayer = null;
@@ -596,12 +601,17 @@ namespace Seltalia.Network
 				{
 					if (debugSendLocalTrafficThrougNetwork == false && isServer)
 					{
-						foreach (var player in allPlayers)
-						{
-							if (player.uniqueID == localPlayer.uniqueID)
-								lock (player.serverFromClient)
-									player.serverFromClient.Enqueue(localPlayer.clientToServer.Dequeue());
-						}
+						int count = localPlayer.clientToServer.Count;
+						lock (allPlayers)
+							foreach (var player in allPlayers)
+							{
+								if (player.uniqueID == localPlayer.uniqueID)
+									lock (player.serverFromClient)
+										player.serverFromClient.Enqueue(localPlayer.clientToServer.Dequeue());
+							}
+						// Until the host's own player is listed, its packets wait for a later update.
+						if (localPlayer.clientToServer.Count == count)
+							break;
 					}
 					else
 					{
@@ -638,9 +648,9 @@ namespace Seltalia.Network
 					{
 						while (player.serverToClient.Count > 0)
 						{
-							// On the host every outgoing queue is drained into the local player's
+							// On the host the local player's outgoing queue is drained into its own
 							// inbound queue unless local traffic is forced through the network.
-							if (debugSendLocalTrafficThrougNetwork == false && isServer)
+							if (debugSendLocalTrafficThrougNetwork == false && isServer && player.uniqueID == localPlayer.uniqueID)
 							{
 								lock (localPlayer.clientFromServer)
 									localPlayer.clientFromServer.Enqueue(player.serverToClient.Dequeue());

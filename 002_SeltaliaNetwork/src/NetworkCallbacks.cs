@@ -6,7 +6,7 @@ namespace Seltalia.Network
 	/// Receives each event of a Network (Form1 implements it). Most are also raised on the
 	/// network's public Action field of that name (printDebug on PrintDebug, printSteamDebug on
 	/// SteamNetwork.PrintSteamDebug); OnSessionJoinAuthenticationFailed and OnPlayerChangeName have
-	/// no such field, and the OnSessionLeft field has no callback here.
+	/// no such field.
 	/// </summary>
 	public interface NetworkCallbacks
 	{
@@ -25,6 +25,8 @@ namespace Seltalia.Network
 		void OnSessionJoinTimeout();
 
 		void OnSessionJoinAuthenticationFailed();
+
+		void OnSessionLeft(bool error);
 
 		void OnPlayerJoined(Player playerJoined, List<Player> allPlayers);
 

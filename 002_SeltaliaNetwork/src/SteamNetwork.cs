@@ -457,8 +457,13 @@ namespace Seltalia.Network
 						}
 					}
 				}
-				// If no session matched the lobby, clientSession keeps its previous value, which
-				// may be null.
+				// A lobby no longer listed (a search cleared the list meanwhile) gets a session of
+				// its own, read from the lobby's data.
+				if (clientSession == null)
+				{
+					clientSession = new SteamSession(this, true, new GameMode(), false, 0, lobbyID);
+					clientSession.getServerInfo();
+				}
 				uint connectionSocket = SteamDLLWrapper.createP2PConnectionSocket(((SteamSession)clientSession).gameServerSteamID, 0, defaultTimeout, true);
 				printDebug("createP2PConnectionSocket() = " + connectionSocket);
 			}
@@ -699,7 +704,7 @@ namespace Seltalia.Network
 						}
 					}
 				}
-				if (((SteamPlayer)localPlayer).networkSteamID == steamID)
+				if ((localPlayer != null) && (((SteamPlayer)localPlayer).networkSteamID == steamID))
 				{
 					onPlayerLeft(localPlayer, timeout);
 				}
@@ -881,6 +886,7 @@ namespace Seltalia.Network
 					// network routing.
 					if (!debugSendLocalTrafficThrougNetwork && isServer)
 					{
+						int count = localPlayer.clientToServer.Count;
 						lock (allPlayers)
 						{
 							foreach (Player player in allPlayers)
@@ -894,6 +900,11 @@ namespace Seltalia.Network
 									}
 								}
 							}
+						}
+						// Until the host's own player is listed, its packets wait for a later update.
+						if (localPlayer.clientToServer.Count == count)
+						{
+							break;
 						}
 						continue;
 					}

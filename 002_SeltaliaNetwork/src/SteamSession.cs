@@ -145,6 +145,7 @@ namespace Seltalia.Network
 			gameMode.map = tmapName;
 			gameMode.Description = tserverDescription;
 			_playerCount = tplayerCount;
+			gameMode.playerMax = tplayerMax;
 			gameMode.passwordProtected = tpassword == 0 ? false : true;
 			vac = tvac == 0 ? false : true;
 			ping = tping;

@@ -105,7 +105,9 @@ static class Peer
 		switch (args[0])
 		{
 			case "click":
-				((Button)control(args[1])).PerformClick();
+				// Several buttons are clicked in one go, with no update between them.
+				for (int i = 1; i < args.Length; i++)
+					((Button)control(args[i])).PerformClick();
 				break;
 			case "set":
 				control(args[1]).Text = line.Substring(line.IndexOf(args[1]) + args[1].Length + 1);

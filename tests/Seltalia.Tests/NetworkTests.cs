@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Seltalia.Network;
 using Xunit;
 
@@ -23,7 +24,7 @@ namespace Seltalia.Tests
 		{
 			public Session joining;
 
-			public RulesNetwork() : base(null) { }
+			public RulesNetwork(NetworkCallbacks callbacks = null) : base(callbacks) { }
 
 			public void Set(State state, bool host, GameModeFilter quickJoin)
 			{
@@ -32,8 +33,13 @@ namespace Seltalia.Tests
 				gameModeFilter = quickJoin;
 				joinQuick = quickJoin != null;
 				clientSession = hostSession = new RulesSession(this, host, "dungeons");
-				localPlayer = new SingleMachinePlayer(this);
+				localPlayer = new RulesPlayer(this, 1);
 				allPlayers.Add(localPlayer);
+			}
+
+			public void Drop()
+			{
+				onSessionLeft(true);
 			}
 
 			public void Found(params string[] games)
@@ -48,6 +54,30 @@ namespace Seltalia.Tests
 				joining = joinSession;
 				return base.SessionJoin(joinSession, timeout);
 			}
+		}
+
+		/// <summary>
+		/// A connected player whose sends always go through and are kept.
+		/// </summary>
+		class RulesPlayer : Player
+		{
+			public List<byte[]> sent = new List<byte[]>();
+
+			public RulesPlayer(Network network, ulong id) : base(network)
+			{
+				uniqueID = id;
+				state = State.Connected;
+			}
+
+			public override string getNameFromAPI() { return ""; }
+
+			protected override bool sendPacketAPI(byte[] data)
+			{
+				sent.Add(data);
+				return true;
+			}
+
+			protected override byte[] recvPacketAPI() { return null; }
 		}
 
 		class RulesSession : Session
@@ -74,6 +104,51 @@ namespace Seltalia.Tests
 			Assert.Null(network.ClientSession);
 			Assert.Null(network.LocalPlayer);
 			Assert.Empty(network.AllPlayers);
+		}
+
+		[Fact]
+		public void Dropped_session_reaches_the_callbacks_and_the_action_field()
+		{
+			Form1 form = new Form1();
+			RulesNetwork network = new RulesNetwork(form);
+			bool? left = null;
+			network.OnSessionLeft += error => left = error;
+			network.Set(Network.State.Lobby, false, null);
+			network.Drop();
+			Assert.True(left);
+			Assert.Contains("OnSessionLeft(error: True)", form.Controls.Find("tbNetworkCallbacks", true)[0].Text);
+			Assert.Equal(Network.State.SignedIn, network.state);
+		}
+
+		[Fact]
+		public void Host_keeps_its_own_packets_local_and_sends_the_others_out()
+		{
+			RulesNetwork network = new RulesNetwork();
+			network.Set(Network.State.Lobby, true, null);
+			Player host = network.LocalPlayer;
+			// Not listed yet: the host's own packet waits, and the update goes on.
+			network.AllPlayers.Clear();
+			host.clientSend(new byte[] { 1 });
+			Assert.True(Task.Run(() => network.Update()).Wait(5000));
+			Assert.Null(host.serverRecv());
+
+			RulesPlayer client = new RulesPlayer(network, 2);
+			network.AllPlayers.Add(host);
+			network.AllPlayers.Add(client);
+			client.serverSend(new byte[] { 2 });
+			host.serverSend(new byte[] { 3 });
+			network.Update();
+			Assert.Equal(new byte[] { 1 }, host.serverRecv());
+			Assert.Equal(new byte[] { 3 }, host.clientRecv());
+			Assert.Null(host.clientRecv());
+			Assert.Equal(new byte[] { 2 }, Assert.Single(client.sent));
+		}
+
+		[Fact]
+		public void Start_game_before_any_player_is_listed_sends_nothing()
+		{
+			Form1 form = new Form1();
+			typeof(Form1).GetMethod("bStartGame_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
 		}
 
 		[Fact]
@@ -168,8 +243,14 @@ namespace Seltalia.Tests
 				Assert.True(network.Init());
 				network.SignIn();
 				network.SessionCreate(false, new GameMode("dungeons", "Crypt", "", "Cave", "", 4, false));
+				// The host's own connection; its player is not accepted yet, so its packet waits.
+				network.Update();
+				network.LocalPlayer.clientSend(new byte[] { 7 });
+				Assert.True(Task.Run(() => network.Update()).Wait(5000));
 				for (int i = 0; i < 200 && !raised.Contains("OnSessionJoined"); i++, Thread.Sleep(10))
 					network.Update();
+				network.Update();
+				Assert.Equal(new byte[] { 7 }, network.AllPlayers[0].serverRecv());
 				network.SessionSearch(false, new GameModeFilter());
 				network.Update();
 				network.SessionLeave();

@@ -26,7 +26,8 @@ namespace Seltalia.Tests
 
 		[Theory]
 		[InlineData(false, "doubleclick lbServerList 0")]
-		[InlineData(true, "click bJoinSelected")]
+		// A search right after the join clears the list before the lobby is entered.
+		[InlineData(true, "click bJoinSelected bSearch")]
 		public void Listed_session_is_joined(bool internet, string join)
 		{
 			Window host = Host(internet);

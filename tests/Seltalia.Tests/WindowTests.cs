@@ -3,7 +3,8 @@ using Xunit;
 namespace Seltalia.Tests
 {
 	/// <summary>
-	/// The test window's jobs on one instance, each through its buttons.
+	/// The test window's jobs on one instance, each through its buttons (a client beside it where a
+	/// case needs one).
 	/// </summary>
 	public class WindowTests : Instances
 	{
@@ -34,7 +35,12 @@ namespace Seltalia.Tests
 		public void Reset_network_lets_a_session_be_created_again()
 		{
 			Window host = Host(false);
+			// A client that resets has no player left when the host's leave closes its socket.
+			Window joiner = Join(false);
+			joiner.Do("click bResetNetwork");
+			joiner.WaitFor("tbDebug: steamGameServer_Init: 1");
 			host.Do("click bSessionLeave");
+			joiner.WaitFor("k_ESNetSocketStateRemoteEndDisconnected");
 			host.Do("click bResetNetwork");
 			host.WaitFor("tbDebug: steamGameServer_Init: 1");
 			host.Do("click bSessionCreate");
