@@ -14,7 +14,7 @@ namespace Seltalia.Tests
 			Window window = Open("Alice");
 			window.Do("ids");
 			string id = window.WaitFor("ids ").Split(' ')[1];
-			window.WaitFor("tbDebug: network.Init() = TrueGetSteamID() = " + id);
+			Assert.Contains("network.Init() = TrueGetSteamID() = " + id, window.Dump("tbDebug"));
 		}
 
 		[Fact]
