@@ -1,6 +1,6 @@
 /*
  * Plain stand-in for Steam (steam_api.dll) and for the project's steamwrapper.dll, written from
- * the calls in 002_SeltaliaNetwork/src/SteamDLLWrapper.cs and the handlers in SteamNetwork.cs,
+ * the calls in Seltalia.Network/src/SteamDLLWrapper.cs and the handlers in SteamNetwork.cs,
  * with only the functions the C# calls. It is no rebuild of Steam: no accounts, master servers,
  * NAT, relays or anti-cheat.
  *
