@@ -438,7 +438,7 @@ namespace Seltalia.Network
 		private void button1_Click(object sender, EventArgs e)
 		{
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(textBox1.Text);
-			bool result = SteamDLLWrapper.sendP2PPacket((network.getLocalPlayer() as SteamPlayer).remoteSteamID, bytes, (uint)bytes.Length, 2);
+			bool result = SteamDLLWrapper.sendP2PPacket((network.getLocalPlayer() as SteamPlayer).remoteSteamID, bytes, (uint)bytes.Length, (int)SteamDLLWrapper.EP2PSend.k_EP2PSendReliable);
 			AppendText(tbDebug, "sendP2PPacket: " + result + "\n");
 		}
 

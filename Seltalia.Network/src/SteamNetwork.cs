@@ -632,10 +632,10 @@ namespace Seltalia.Network
 		{
 			printSteamDebug("callback called: OnSocketStatus(socket: " + socket + ", listenSocket: " + listenSocket + ", steamID: " + steamID + ", sNetSocketState: " + (SteamDLLWrapper.ESNetSocketState)sNetSocketState + ")\n");
 
-			// Socket state 1 means a new connection. A listenSocket of 0 means this end opened the
+			// Connected means a new connection. A listenSocket of 0 means this end opened the
 			// connection as a client; a non-zero value means the connection was accepted on the
 			// host's listen socket.
-			if (sNetSocketState == 1)
+			if (sNetSocketState == (int)SteamDLLWrapper.ESNetSocketState.k_ESNetSocketStateConnected)
 			{
 				Player player = new SteamPlayer(this, SteamDLLWrapper.getUserSteamID(), steamID, socket, listenSocket);
 				if (listenSocket == 0)
@@ -674,11 +674,12 @@ namespace Seltalia.Network
 					return;
 				}
 			}
-			// States 24 and 25 both mean the peer disconnected, and 25 marks it as a timeout. The
-			// player is removed from whichever list or role holds that network ID.
-			if ((sNetSocketState == 24) || (sNetSocketState == 25))
+			// RemoteEndDisconnected and ConnectionBroken both mean the peer disconnected, and
+			// ConnectionBroken marks it as a timeout. The player is removed from whichever list or
+			// role holds that network ID.
+			if ((sNetSocketState == (int)SteamDLLWrapper.ESNetSocketState.k_ESNetSocketStateRemoteEndDisconnected) || (sNetSocketState == (int)SteamDLLWrapper.ESNetSocketState.k_ESNetSocketStateConnectionBroken))
 			{
-				bool timeout = (sNetSocketState == 25);
+				bool timeout = (sNetSocketState == (int)SteamDLLWrapper.ESNetSocketState.k_ESNetSocketStateConnectionBroken);
 				lock (pendingPlayers)
 				{
 					foreach (SteamPlayer player in pendingPlayers)
@@ -710,7 +711,7 @@ namespace Seltalia.Network
 				}
 				return;
 			}
-			if (sNetSocketState == 23)  // Timeout
+			if (sNetSocketState == (int)SteamDLLWrapper.ESNetSocketState.k_ESNetSocketStateTimeoutDuringConnect)  // Timeout
 			{
 				this.clientSession = null;
 				this.networkCallbacks.OnSessionJoinTimeout();

@@ -44,7 +44,7 @@ namespace Seltalia.Network
 
         internal bool sendP2PPacketAPI(byte[] data)
         {
-            bool ret = SteamDLLWrapper.sendP2PPacket(remoteSteamID, data, (uint)data.Length, 2);
+            bool ret = SteamDLLWrapper.sendP2PPacket(remoteSteamID, data, (uint)data.Length, (int)SteamDLLWrapper.EP2PSend.k_EP2PSendReliable);
             if (ret)
             {
                 // Counters change only after a successful send.
