@@ -43,7 +43,7 @@ namespace Seltalia.Audio.Vorbis
         /// <exclude/>
         private unsafe void ReleaseCache()
         {
-            NativeMethods.FreeBuffer((void*)m_pCache);
+            NativeMethods.FreeBuffer(m_pCache);
             // Pointers are nulled after freeing so a later ClearCache, Dispose or finalizer run
             // passes null instead of an address already freed.
             m_pCurrentPosition = null;
@@ -58,7 +58,7 @@ namespace Seltalia.Audio.Vorbis
         {
             // Any earlier block is freed first, so calling Preallocate again does not leak it; the
             // pointers are cleared before allocating so none is left pointing at freed memory.
-            NativeMethods.FreeBuffer((void*)m_pCache);
+            NativeMethods.FreeBuffer(m_pCache);
             m_pCurrentPosition = null;
             m_pCache = null;
             m_Size = size;
@@ -73,7 +73,7 @@ namespace Seltalia.Audio.Vorbis
         /// </summary>
         public unsafe void ClearCache()
         {
-            NativeMethods.FreeBuffer((void*)m_pCache);
+            NativeMethods.FreeBuffer(m_pCache);
             m_pCurrentPosition = null;
             m_pCache = null;
         }
@@ -84,7 +84,7 @@ namespace Seltalia.Audio.Vorbis
         {
             if (disposing)
             {
-                NativeMethods.FreeBuffer((void*)m_pCache);
+                NativeMethods.FreeBuffer(m_pCache);
                 m_pCurrentPosition = null;
                 m_pCache = null;
             }

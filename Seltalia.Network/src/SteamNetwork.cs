@@ -593,10 +593,9 @@ namespace Seltalia.Network
 		internal void OnGSClientApprove(ulong steamID)
 		{
 			printSteamDebug("callback called: OnGSClientApprove(steamID: " + steamID + ")\n");
-			Player player;
 			// Approval, denial and kick apply only to players still awaiting authentication. Steam
 			// IDs that are unknown or already accepted are ignored.
-			player = this.getPlayerByRemoteSteamID(steamID, pendingPlayers);
+			Player player = this.getPlayerByRemoteSteamID(steamID, pendingPlayers);
 			if (player != null)
 			{
 				this.onPlayerAccepted(player);
@@ -607,8 +606,7 @@ namespace Seltalia.Network
 		internal void OnGSClientDeny(ulong steamID, int denyReason)
 		{
 			printSteamDebug("callback called: OnGSClientDeny(steamID: " + steamID + ", denyReason: " + (SteamDLLWrapper.EDenyReason)denyReason + ")\n");
-			Player player;
-			player = getPlayerByRemoteSteamID(steamID, pendingPlayers);
+			Player player = getPlayerByRemoteSteamID(steamID, pendingPlayers);
 			if (player != null)
 			{
 				onPlayerDenied(player, (SteamDLLWrapper.EDenyReason)denyReason);
@@ -619,8 +617,7 @@ namespace Seltalia.Network
 		internal void OnGSClientKick(ulong steamID, int denyReason)
 		{
 			printSteamDebug("callback called: OnGSClientKick(steamID: " + steamID + ", denyReason: " + (SteamDLLWrapper.EDenyReason)denyReason + ")\n");
-			Player player;
-			player = getPlayerByRemoteSteamID(steamID, pendingPlayers);
+			Player player = getPlayerByRemoteSteamID(steamID, pendingPlayers);
 			if (player != null)
 			{
 				onPlayerKick(player, (SteamDLLWrapper.EDenyReason)denyReason);
@@ -640,7 +637,7 @@ namespace Seltalia.Network
 				Player player = new SteamPlayer(this, SteamDLLWrapper.getUserSteamID(), steamID, socket, listenSocket);
 				if (listenSocket == 0)
 				{
-					this.state = (State.Lobby);
+					this.state = State.Lobby;
 					this.printDebug("Set localPlayer (steamID: " + SteamDLLWrapper.SteamGameServer_GetSteamID() + ", networkSteamID: " + steamID + ", socket: " + socket + ", listenSocket: " + listenSocket + ")");
 					this.localPlayer = player;
 					this.localPlayer.uniqueID = SteamDLLWrapper.getUserSteamID();
@@ -767,7 +764,7 @@ namespace Seltalia.Network
 			}
 			((SteamSession)session).updateServerDetails(steamGameServerPtr, serverName, gameDir, mapName, serverDescription, appID, playerCount, playerMax, password, vac, ping);
 			this.onSessionListChanged();
-			((SteamSession)session).getServerInfo();
+			session.getServerInfo();
 		}
 
 		internal void OnServerFailedToRespond(int serverIndex)
@@ -913,8 +910,8 @@ namespace Seltalia.Network
 					// packet at the head of the queue and stops, to retry on the next update, so
 					// order is kept.
 					byte[] buffer = localPlayer.clientToServer.Peek();
-					bool sendP2PPacketAPI = ((SteamPlayer)localPlayer).sendP2PPacketAPI(buffer);
-					if (!sendP2PPacketAPI)
+					bool sent = ((SteamPlayer)localPlayer).sendP2PPacketAPI(buffer);
+					if (!sent)
 					{
 						break;
 					}
@@ -1027,8 +1024,8 @@ namespace Seltalia.Network
 									continue;
 								}
 								byte[] buffer = player.serverToClient.Peek();
-								bool sendP2PPacketAPI = ((SteamPlayer)player).sendP2PPacketAPI(buffer);
-								if (!sendP2PPacketAPI)
+								bool sent = ((SteamPlayer)player).sendP2PPacketAPI(buffer);
+								if (!sent)
 								{
 									break;
 								}

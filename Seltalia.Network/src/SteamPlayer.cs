@@ -49,7 +49,7 @@ namespace Seltalia.Network
             {
                 // Counters change only after a successful send.
                 this.PacketsSendCounter++;
-                this.BytesSendCounter += (int)data.Length;
+                this.BytesSendCounter += data.Length;
                 return true;
             }
             else
@@ -64,7 +64,7 @@ namespace Seltalia.Network
             if (ret)
             {
                 this.PacketsSendCounter++;
-                this.BytesSendCounter += (int)data.Length;
+                this.BytesSendCounter += data.Length;
                 return true;
             }
             else {
@@ -87,9 +87,9 @@ namespace Seltalia.Network
             }
             else
             {
-                Array.Resize(ref data, (int)receivedSize);
+                Array.Resize(ref data, receivedSize);
                 this.PacketsRecvCounter++;
-                this.BytesRecvCounter += (int)data.Length;
+                this.BytesRecvCounter += data.Length;
                 return data;
             }
         }

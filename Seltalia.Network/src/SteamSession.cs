@@ -64,8 +64,7 @@ namespace Seltalia.Network
 		internal override string getData(string key)
 		{
 			base.getData(key);
-			string result = SteamDLLWrapper.lobbyGetData(lobbyID, key);
-			return result;
+			return SteamDLLWrapper.lobbyGetData(lobbyID, key);
 		}
 
 		/// <summary>
