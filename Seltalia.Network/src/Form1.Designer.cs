@@ -237,7 +237,7 @@ namespace Seltalia.Network
 			this.bSearch.TabIndex = 29;
 			this.bSearch.Text = "Search";
 			this.bSearch.UseVisualStyleBackColor = true;
-			this.bSearch.Click += new System.EventHandler(this.bSearchLAN_Click);
+			this.bSearch.Click += new System.EventHandler(this.bSearch_Click);
 			// 
 			// lbServerList
 			// 
@@ -356,7 +356,7 @@ namespace Seltalia.Network
 			this.bQuickJoin.TabIndex = 50;
 			this.bQuickJoin.Text = "QuickJoin";
 			this.bQuickJoin.UseVisualStyleBackColor = true;
-			this.bQuickJoin.Click += new System.EventHandler(this.bTest_Click);
+			this.bQuickJoin.Click += new System.EventHandler(this.bQuickJoin_Click);
 			// 
 			// tbPlayerName
 			// 

@@ -68,15 +68,15 @@ namespace Seltalia.Network
 			AppendText(tbNetworkCallbacks, "OnSessionListChanged(...)\n");
 			// SelectedIndex is -1 when nothing is selected. The old index is restored only if the
 			// new list is still long enough.
-			int SelectedIndex = lbServerList.SelectedIndex;
+			int selectedIndex = lbServerList.SelectedIndex;
 			lbServerList.Items.Clear();
 			foreach(Session s in sessionList)
 			{
 				lbServerList.Items.Add(s);
 			}
-			if(lbServerList.Items.Count > SelectedIndex)
+			if(lbServerList.Items.Count > selectedIndex)
 			{
-				lbServerList.SelectedIndex = SelectedIndex;
+				lbServerList.SelectedIndex = selectedIndex;
 			}
 
 		}
@@ -230,7 +230,7 @@ namespace Seltalia.Network
 			AppendText(tbDebug, "SessionJoin() = " + network.SessionJoin(false, tbHost.Text, 27015, Network.defaultTimeout));
 		}
 
-		private void bSearchLAN_Click(object sender, EventArgs e)
+		private void bSearch_Click(object sender, EventArgs e)
 		{
 			int.Parse(tbPlayerMax.Text);
 			GameModeFilter gameModeFilter = new GameModeFilter();
@@ -342,7 +342,7 @@ namespace Seltalia.Network
 		{
 		}
 
-		private void bTest_Click(object sender, EventArgs e)
+		private void bQuickJoin_Click(object sender, EventArgs e)
 		{
 			network.SessionJoinQuick(cbInternet.Checked, new GameModeFilter());
 		}
